@@ -58,6 +58,16 @@ namespace LOLRLCG.ViewModels
 
     }
 
+    public class ClientState : ObservableObject
+    {
+        private bool _canRandomize;
+        public bool CanRandomize
+        {
+            get => _canRandomize;
+            set => SetProperty(ref _canRandomize, value);
+        }
+    }
+
     public class MainWindowViewModel : ViewModelBase
     {
         private List<Champion>?  _championList;
@@ -94,6 +104,8 @@ namespace LOLRLCG.ViewModels
             get => _leagueClientVersion;
             set => SetProperty(ref _leagueClientVersion, value);
         }
+
+        public ClientState ClientState { get; } = new ClientState(); // Button is disabled while a pick runs
 
         public RelayCommand getRandomChampionLaneComboCommand { get; private set; }
         private HttpClient httpClient = new HttpClient();
@@ -266,6 +278,8 @@ namespace LOLRLCG.ViewModels
 
         private async void getRandomChampionLaneComboCommandExecute()
         {
+            ClientState.CanRandomize = false;
+
             if (_championList == null)
             {
                 await InitAsync();
@@ -279,6 +293,7 @@ namespace LOLRLCG.ViewModels
             }
             
             getRandomLane();
+            ClientState.CanRandomize = true;
         }
 
         public MainWindowViewModel()
