@@ -109,6 +109,7 @@ namespace LOLRLCG.ViewModels
 
         public RelayCommand getRandomChampionLaneComboCommand { get; private set; }
         private HttpClient httpClient = new HttpClient();
+        private string dataDragonUrl = Environment.GetEnvironmentVariable("DDRAGON_URL") ?? "https://ddragon.leagueoflegends.com";
 
         // Lane selection
         private List<string>? Lanes = new List<string>
@@ -170,7 +171,7 @@ namespace LOLRLCG.ViewModels
         // Method to asynchronously load an image from a URI
         private async Task<Bitmap?> LoadChampionImageAsync()
         {
-            var uri = "http://ddragon.leagueoflegends.com/cdn/" + LeagueClientVersion + "/img/champion/" + SelectedChampion.Image.Full;
+            var uri = dataDragonUrl + "/cdn/" + LeagueClientVersion + "/img/champion/" + SelectedChampion.Image.Full;
             try
             {
                 var data = await httpClient.GetByteArrayAsync(uri);
@@ -189,7 +190,7 @@ namespace LOLRLCG.ViewModels
         // Method to asynchronously get the data of the league of legends client version
         private async Task<string?> getClientVersion()
         {
-            string url = "https://ddragon.leagueoflegends.com/api/versions.json";
+            string url = dataDragonUrl + "/api/versions.json";
 
             try
             {
@@ -213,7 +214,7 @@ namespace LOLRLCG.ViewModels
 
             try
             {
-                var url = $"http://ddragon.leagueoflegends.com/cdn/{LeagueClientVersion}/data/de_DE/champion.json";
+                var url = $"{dataDragonUrl}/cdn/{LeagueClientVersion}/data/de_DE/champion.json";
                 var json = await httpClient.GetStringAsync(url); // Wait for JSON string
 
                 var options = new JsonSerializerOptions
