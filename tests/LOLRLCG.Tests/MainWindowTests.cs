@@ -123,7 +123,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task Unreachable_data_dragon_shows_unavailable_and_the_button_can_retry()
+    public async Task Unreachable_data_dragon_shows_unavailable_and_the_button_is_enabled_again()
     {
         var standIn = Environment.GetEnvironmentVariable("DDRAGON_URL");
         Environment.SetEnvironmentVariable("DDRAGON_URL", $"http://127.0.0.1:{TestApp.FreePort()}");
